@@ -71,12 +71,14 @@ namespace Mirinex.Cache.AWS_S3
                     // One client per first server URL is shared through
                     // CacheProvider<T>.SharedConnections, and the lock stops two providers from
                     // creating a client for the same URL at once; only the first server is ever
-                    // used.
+                    // used. The client is kept only once its bucket is known to exist, so a
+                    // failed Init can be called again.
+                    AmazonS3Client s3Client;
                     if (CacheProvider<T>.SharedConnections.ContainsKey(AWS_S3Servers.First()))
-                        client = CacheProvider<T>.SharedConnections[AWS_S3Servers.First()];
+                        s3Client = CacheProvider<T>.SharedConnections[AWS_S3Servers.First()];
                     else
                     {
-                        client = new AmazonS3Client(AccessKey, SecretKey, new AmazonS3Config
+                        s3Client = new AmazonS3Client(AccessKey, SecretKey, new AmazonS3Config
                         {
                             AuthenticationRegion = Region,
 							ServiceURL = AWS_S3Servers.First(),
@@ -84,31 +86,32 @@ namespace Mirinex.Cache.AWS_S3
 							Timeout = TimeSpan.FromSeconds(90)
                         });
 
-                        CacheProvider<T>.SharedConnections.Add(AWS_S3Servers.First(), client);
-
-
-                        // Blocks until the listing returns. Creation runs only when the listing
-                        // has buckets and none of them matches, because a null list yields null
-                        // rather than false.
-                        if (client.ListBucketsAsync().Result?.Buckets?.Any(m => m.BucketName == Bucket) == false)
-                        {
-                            ESTraceLogger.Debug($"AWS_S3CacheProvider Init: Bucket {AWS_S3Servers.First()} / {Bucket} doesn't exist. Creating new one");
-                            try
-                            {
-                                PutBucketResponse para = client.PutBucketAsync(Bucket).Result;
-                            }
-                            catch (Exception e)
-                            {
-
-                                ESTraceLogger.Fatal("AWS_S3CacheProvider: Created db error " + e.Message, e);
-
-                                // A failed creation is logged as fatal and then thrown as
-                                // ApplicationException, so Init fails for the caller.
-                                throw new ApplicationException("Cannot created AWS_S3  " + AWS_S3Servers.First() + " / " + Bucket);
-                            }
-                        }
-
+                        CacheProvider<T>.SharedConnections.Add(AWS_S3Servers.First(), s3Client);
                     }
+
+
+                    // Blocks until the listing returns. Creation runs when the listing has no
+                    // bucket of that name, a null or empty list included, for a shared client
+                    // as well as a new one.
+                    if (s3Client.ListBucketsAsync().Result?.Buckets?.Any(m => m.BucketName == Bucket) != true)
+                    {
+                        ESTraceLogger.Debug($"AWS_S3CacheProvider Init: Bucket {AWS_S3Servers.First()} / {Bucket} doesn't exist. Creating new one");
+                        try
+                        {
+                            PutBucketResponse para = s3Client.PutBucketAsync(Bucket).Result;
+                        }
+                        catch (Exception e)
+                        {
+
+                            ESTraceLogger.Fatal("AWS_S3CacheProvider: Created db error " + e.Message, e);
+
+                            // A failed creation is logged as fatal and then thrown as
+                            // ApplicationException, so Init fails for the caller.
+                            throw new ApplicationException("Cannot created AWS_S3  " + AWS_S3Servers.First() + " / " + Bucket);
+                        }
+                    }
+
+                    client = s3Client;
 
                     ESTraceLogger.Debug($"AWS_S3CacheProvider Init: Bucket {AWS_S3Servers.First()} / {Bucket} is live.");
 

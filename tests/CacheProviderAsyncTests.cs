@@ -20,10 +20,16 @@ namespace Mirinex.Cache.AWS_S3.Tests
         [Fact]
         public async Task InitCreatesTheNormalizedBucketAndStartsTheTimer()
         {
+            var invalid = new CacheProviderAsync<InitProbe>(S3.Servers, "ab", "test", "test", TimeSpan.FromHours(1));
+            Assert.Throws<ApplicationException>(() => invalid.Init());
+            Assert.Throws<ApplicationException>(() => invalid.Init());
+
             var provider = S3.Provider<InitProbe>(TimeSpan.FromHours(1), "My_Cache.1");
+            var other = S3.Provider<InitProbe>(TimeSpan.FromHours(1), "Other_Cache");
 
             Assert.Equal("mycache1", provider.Bucket);
             Assert.Contains((await S3.Client.ListBucketsAsync()).Buckets, b => b.BucketName == "mycache1");
+            Assert.Contains((await S3.Client.ListBucketsAsync()).Buckets, b => b.BucketName == "othercache");
             Assert.True(timerOf(provider).Enabled);
         }
 
