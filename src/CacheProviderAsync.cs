@@ -320,7 +320,7 @@ namespace Mirinex.Cache.AWS_S3
             {
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    var s3Obj = await client.GetObjectAsync(Bucket, fixKey(key));
+                    using var s3Obj = await client.GetObjectAsync(Bucket, fixKey(key));
                     await s3Obj.ResponseStream.CopyToAsync(ms);
 
                     if (typeof(T) == typeof(byte[]))
