@@ -25,11 +25,12 @@ namespace Mirinex.Cache.AWS_S3.Tests
             Assert.Throws<ApplicationException>(() => invalid.Init());
 
             var provider = S3.Provider<InitProbe>(TimeSpan.FromHours(1), "My_Cache.1");
-            var other = S3.Provider<InitProbe>(TimeSpan.FromHours(1), "Other_Cache");
+            S3.Provider<InitProbe>(TimeSpan.FromHours(1), "Other_Cache");
+            var buckets = (await S3.Client.ListBucketsAsync()).Buckets;
 
             Assert.Equal("mycache1", provider.Bucket);
-            Assert.Contains((await S3.Client.ListBucketsAsync()).Buckets, b => b.BucketName == "mycache1");
-            Assert.Contains((await S3.Client.ListBucketsAsync()).Buckets, b => b.BucketName == "othercache");
+            Assert.Contains(buckets, b => b.BucketName == "mycache1");
+            Assert.Contains(buckets, b => b.BucketName == "othercache");
             Assert.True(timerOf(provider).Enabled);
         }
 
