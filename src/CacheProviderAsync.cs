@@ -42,7 +42,7 @@ namespace Mirinex.Cache.AWS_S3
         /// </summary>
         public const string PERMANENT_ITEM_PREFIX = "permanent/";
 
-        public CacheProviderAsync(string[] aWS_S3Servers, string bucketName, string accessKey, string secretKet
+        public CacheProviderAsync(string[] aWS_S3Servers, string bucketName, string accessKey, string secretKey
             ,TimeSpan expiration, string region = "", string providerId = "")
         {
             AWS_S3Servers = aWS_S3Servers.Select(m => m.StartsWith("http") ? m : "http://" + m).ToArray();
@@ -50,7 +50,7 @@ namespace Mirinex.Cache.AWS_S3
             // becomes "mycache1".
             Bucket = Regex.Replace(bucketName.ToLower(), "[^a-z0-9\\-]", "");
             AccessKey = accessKey;
-            SecretKey = secretKet;
+            SecretKey = secretKey;
             Expiration = expiration;
             Region = region;
             ProviderId = providerId;
@@ -384,7 +384,7 @@ namespace Mirinex.Cache.AWS_S3
 			
             // Normalization gets the allowed set from Const, which includes "/" alongside a-z,
             // 0-9, ".", "-" and "_", with "_" as the replacement.
-            key = TextUtil.NormalizeToPureTextLower(key, Const.DefaultAllowedCharsRegexForNormalizatedIdentifierForAWS, "_");
+            key = TextUtil.NormalizeToPureTextLower(key, Const.DefaultAllowedCharsRegexForNormalizedIdentifierForAWS, "_");
 
             return key;
         }

@@ -10,7 +10,7 @@ namespace Mirinex.Cache.AWS_S3
         //a - z characters flag
         //0 - 9 numbers flag
 
-        internal static string[] DefaultAllowedCharsRegexForNormalizatedIdentifierForAWS = new[] { "a-z", "0-9", ".", @"\-", "_", "/" };
+        internal static string[] DefaultAllowedCharsRegexForNormalizedIdentifierForAWS = new[] { "a-z", "0-9", ".", @"\-", "_", "/" };
     }
 
 }
