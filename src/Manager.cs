@@ -40,12 +40,12 @@ namespace Mirinex.Cache.AWS_S3
                 // "users|System.String|System.Int32". The first call's settings and name, used as
                 // keyPrefix, win, and later calls with the same triple get that manager whatever
                 // they pass.
-                string typeName = instanceName + "|" + typeof(T).ToString() + "|" + typeof(Key).ToString();
+                string registryKey = instanceName + "|" + typeof(T).ToString() + "|" + typeof(Key).ToString();
 
-                if (!instances.ContainsKey(typeName))
-                    instances[typeName] = new Manager<T, Key>(instanceName, func, expiration, serversUrl, bucketName, accessKey, secretKey, keyValueSelector);
+                if (!instances.ContainsKey(registryKey))
+                    instances[registryKey] = new Manager<T, Key>(instanceName, func, expiration, serversUrl, bucketName, accessKey, secretKey, keyValueSelector);
 
-                return (Manager<T, Key>)instances[typeName];
+                return (Manager<T, Key>)instances[registryKey];
             }
         }
     }
