@@ -98,7 +98,7 @@ namespace Mirinex.Cache.AWS_S3
                         ESTraceLogger.Debug($"AWS_S3CacheProvider Init: Bucket {AWS_S3Servers.First()} / {Bucket} doesn't exist. Creating new one");
                         try
                         {
-                            PutBucketResponse para = s3Client.PutBucketAsync(Bucket).Result;
+                            s3Client.PutBucketAsync(Bucket).Wait();
                         }
                         catch (Exception e)
                         {
@@ -136,8 +136,7 @@ namespace Mirinex.Cache.AWS_S3
         {
             try
             {
-                DeleteObjectResponse result = 
-                    await client.DeleteObjectAsync(Bucket, fixKey(key));
+                await client.DeleteObjectAsync(Bucket, fixKey(key));
             }
             catch (Exception ex)
             {
@@ -167,9 +166,8 @@ namespace Mirinex.Cache.AWS_S3
                         // byte[] values are copied verbatim so GetAsync can return them without
                         // JSON; any other value is written as JSON through the writer into the
                         // same stream.
-                        if(value as byte[] != null)
+                        if (value is byte[] bytes)
                         {
-                            byte[] bytes = (value as byte[]);
                             await ms.WriteAsync(bytes, 0, bytes.Length);//write the byte array onto a memory stream
                         }
                         else
@@ -192,11 +190,10 @@ namespace Mirinex.Cache.AWS_S3
                         };
                         // Both tick counts are stored as decimal strings, and ExistsAsync parses
                         // expiresAt back with Convert.ToInt64.
-                        poRequest.Metadata.Add(CacheProviderAsync<T>._createdMetaTag, creationTime.ToString());
-                        poRequest.Metadata.Add(CacheProviderAsync<T>._expiresAtMetaTag, expirationTime.ToString());
+                        poRequest.Metadata.Add(_createdMetaTag, creationTime.ToString());
+                        poRequest.Metadata.Add(_expiresAtMetaTag, expirationTime.ToString());
 
-                        var resultPut =
-                            await client.PutObjectAsync(poRequest);
+                        await client.PutObjectAsync(poRequest);
                     }
                 }
                 catch (Exception ex)
