@@ -260,25 +260,25 @@ namespace Mirinex.Cache.AWS_S3
 
 
             }
-			catch (AmazonS3Exception b)
+			catch (AmazonS3Exception)
 			{
 				// Service errors, such as the object not existing, count as absent and are not
 				// logged.
 				return false;
 			}
-            catch (AmazonClientException f) 
+            catch (AmazonClientException ex) 
             { 
-                ESTraceLogger.Error("AWS_S3CacheProvider: exists record " + fixKey(key) + " error " + f.Message, f);
+                ESTraceLogger.Error("AWS_S3CacheProvider: exists record " + fixKey(key) + " error " + ex.Message, ex);
 
                 return false;
             }
-            catch (AggregateException f)
+            catch (AggregateException ex)
             {
-				if (f != null)
+				if (ex != null)
 				{
-					if (f.InnerExceptions?.Count > 0)
+					if (ex.InnerExceptions?.Count > 0)
 					{
-						foreach (Exception e in f.InnerExceptions)
+						foreach (Exception e in ex.InnerExceptions)
 						{
 							// Only an exact AmazonS3Exception with status 404 ends the loop early;
 							// other inner errors are logged, and the result is still false.
@@ -286,13 +286,13 @@ namespace Mirinex.Cache.AWS_S3
 							else ESTraceLogger.Error("AWS_S3CacheProvider: exists record " + fixKey(key) + " error " + e.Message, e);
 						}
 					}
-					else if (f.InnerException != null)
+					else if (ex.InnerException != null)
 					{
-                        ESTraceLogger.Error("AWS_S3CacheProvider: exists record " + fixKey(key) + " error " + f.InnerException.Message, f.InnerException);
+                        ESTraceLogger.Error("AWS_S3CacheProvider: exists record " + fixKey(key) + " error " + ex.InnerException.Message, ex.InnerException);
                     }
 					else
 					{
-                        ESTraceLogger.Error("AWS_S3CacheProvider: exists record " + fixKey(key) + " error " + f.Message, f);
+                        ESTraceLogger.Error("AWS_S3CacheProvider: exists record " + fixKey(key) + " error " + ex.Message, ex);
                     }
 				}
 				return false;
@@ -396,8 +396,6 @@ namespace Mirinex.Cache.AWS_S3
         /// </summary>
         private Timer cleaning = new Timer(60 * 60 * 1000);
         private AmazonS3Client client;
-
-        private string typeName;
 
         public string Region { get; private set; }
 		public string ProviderId { get; private set; }
